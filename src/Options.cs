@@ -76,7 +76,7 @@ namespace Uploadfile
         /// The values are parsed as int. The parser does not check them against the 16-bit register
         /// range.
         /// </summary>
-        [Option('v', "Values", Required = false, Default = (int)1, HelpText = "List of values to write (decimal numbers)")]
+        [Option('v', "Values", Required = false, Default = new int[] { 1 }, HelpText = "List of values to write (decimal numbers)")]
         public IEnumerable<int> Values { get; set; }
     }
 

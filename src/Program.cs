@@ -318,6 +318,7 @@ namespace Uploadfile
                 if (fi.Length > fsSize)
                 {
                     OnUpdateNotice("ERROR: File is too large for remote File System Size.");
+                    success = false;
                 }
                 else
                 {
@@ -334,21 +335,22 @@ namespace Uploadfile
                     if (transSize == 0)
                     {
                         OnUpdateNotice("ERROR: Transaction Size is 0.");
+                        success = false;
                     }
                     else if (WRTU2_FS_SECTOR_SIZE % transSize != 0)
                     {
                         OnUpdateNotice("ERROR: Transaction Size is not sector aligned.");
+                        success = false;
                     }
                     else
                     {
                         // Make up sector aligned transactions.
                         int filelen = (int)fi.Length;
                         // The length rounds up to a whole number of sectors. For example, 1000
-                        // becomes 1024 and 100 becomes 512. An exact multiple such as 1024 still
-                        // gains a full extra sector, giving 1536.
+                        // becomes 1024 and 100 becomes 512. An exact multiple such as 1024 stays.
                         if (fi.Length < WRTU2_FS_SECTOR_SIZE)
                             filelen = WRTU2_FS_SECTOR_SIZE;
-                        else
+                        else if (fi.Length % WRTU2_FS_SECTOR_SIZE != 0)
                             filelen += (int)(WRTU2_FS_SECTOR_SIZE - fi.Length % WRTU2_FS_SECTOR_SIZE);
                         int nTransactions = filelen / transSize;
                         int nTransactionTotal = nTransactions;
@@ -457,16 +459,16 @@ namespace Uploadfile
                         }
                     }
                 }
-                // The run reaches here even after a size or transaction error, so a failed check
-                // still reports 100% and returns true.
+                // A failed size or transaction check ends the upload here as failed.
+                if (success == false)
+                    return;
                 OnUpdateProgress(100);
                 OnUpdateNotice("Upload File Completed.");
                 onCompleted?.Invoke();
             }).ContinueWith((task) =>
             {
 
-                // Only a faulted task sets success to false. Errors found in the checks are only
-                // shown as notices.
+                // A faulted task sets success to false too.
                 if (task.Exception != null && task.Exception.InnerExceptions != null)
                 {
                     OnUpdateNotice("ERROR: Upload file failed.");

@@ -8,6 +8,7 @@ namespace Tests
     public class JobTests : IClassFixture<Line>
     {
         // Protocol addresses in the stand-in: register - 40001.
+        const int TransactionSizeRegister = 99;
         const int BankRegister = 101;
         static readonly string Upload = Path.Combine(AppContext.BaseDirectory, "file.bin");
         readonly Line line;
@@ -29,6 +30,7 @@ namespace Tests
 
         [Theory]
         [InlineData(new[] { 7, 8, 9 }, "-v", "7", "8", "9")]
+        [InlineData(new[] { 1, 0, 0 })]
         public void WriteLeavesValuesInRegisters(int[] registers, params string[] values)
         {
             Array.Clear(line.Device.Registers, 9, 3);
@@ -49,6 +51,7 @@ namespace Tests
 
         [Theory]
         [InlineData(1000)]
+        [InlineData(1024)]
         public void UploadSendsFileInWholeSectors(int length)
         {
             byte[] data = new byte[length];
@@ -62,6 +65,25 @@ namespace Tests
             Assert.Contains("Upload file '" + Upload + "' done.", output);
             Assert.Equal(data.Concat(Enumerable.Repeat((byte)0xFF, 1024 - length)), File.ReadAllBytes(Line.Output));
             Assert.Equal(0, line.Device.Registers[BankRegister]);
+        }
+
+        [Theory]
+        [InlineData(5000, 64, "ERROR: File is too large for remote File System Size.")]
+        [InlineData(100, 0, "ERROR: Transaction Size is 0.")]
+        [InlineData(100, 3, "ERROR: Transaction Size is not sector aligned.")]
+        public void UploadFailsAfterAFailedCheck(int length, int transactionSize, string error)
+        {
+            File.WriteAllBytes(Upload, new byte[length]);
+            File.Delete(Line.Output);
+            line.Device.Registers[TransactionSizeRegister] = transactionSize;
+            var (code, output) = Tool.Run("upload", "-p", Line.Port, "-f", Upload);
+            line.Device.Registers[TransactionSizeRegister] = 64;
+            Assert.Equal(3, code);
+            Assert.Contains(error, output);
+            Assert.Contains("Upload file '" + Upload + "' failed.", output);
+            Assert.DoesNotContain("100%", output);
+            Assert.DoesNotContain("Completed", output);
+            Assert.False(File.Exists(Line.Output));
         }
     }
 }
