@@ -122,7 +122,7 @@ namespace GalroRa.Modbus
             if (reply[1] != function)
                 throw new ModbusProtocolException(string.Format("Reply to function {0}, expected {1}", reply[1], function));
             RequestAck?.Invoke(this, EventArgs.Empty);
-            return reply.ToArray();
+            return LastReply;
         }
     }
 }
