@@ -5,6 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 gcc -shared -fPIC -o modemlines.so modemlines.c -ldl
+rm -f /tmp/ttyMB0 /tmp/ttyMB1
 socat pty,raw,echo=0,link=/tmp/ttyMB0 pty,raw,echo=0,link=/tmp/ttyMB1 &
 while [ ! -e /tmp/ttyMB1 ]; do sleep 0.1; done
 dotnet build Device -v q -nologo >/dev/null
