@@ -11,7 +11,7 @@ namespace Uploadfile
     /// </summary>
     public class OptionsBase
     {
-        [Option('r', "RTU", Required = false, Default = (int)1, HelpText = "RTU address of Modbus device")]
+        [Option('r', "RTU", Required = false, Default = 1, HelpText = "RTU address of Modbus device")]
         public int Rtu { get; set; }
         [Option('p', "Port", Required = false, Default = "COM1", HelpText = "Name of serial port to communicate")]
         public string ComPort { get; set; }
@@ -61,16 +61,16 @@ namespace Uploadfile
         /// The address is passed unchanged to the register calls, in the same 4xxxx form that the
         /// upload constants use.
         /// </summary>
-        [Option('a', "Address", Required = false, Default = (int)40001, HelpText = "Address of Modbus register")]
+        [Option('a', "Address", Required = false, Default = 40001, HelpText = "Address of Modbus register")]
         public int Address { get; set; }
-        [Option('n', "Number", Required = false, Default = (int)1, HelpText = "Number of registers to read")]
+        [Option('n', "Number", Required = false, Default = 1, HelpText = "Number of registers to read")]
         public int Number { get; set; }
     }
 
     [Verb("write", HelpText = "Write Modbus registers")]
     public class WriteOptions : OptionsBase
     {
-        [Option('a', "Address", Required = false, Default = (int)40001, HelpText = "Address of Modbus register")]
+        [Option('a', "Address", Required = false, Default = 40001, HelpText = "Address of Modbus register")]
         public int Address { get; set; }
         /// <summary>
         /// The values are parsed as int. The parser does not check them against the 16-bit register

@@ -326,10 +326,10 @@ namespace Uploadfile
                     mbRegs = ReadBatchRegistersWithRetry(WRTU2_MODBUS_FILE_SYSTEM_TRANSACTION_SIZE_REGISTER, 2);
                     DoInterpacketDelay(_FileOperationCTS.Token);
                     int transSize = 0;
-                    transSize |= (int)mbRegs[0];
+                    transSize |= mbRegs[0];
                     // The transaction size is stored in registers, with the low word first.
                     // Doubling it gives bytes, so 64 registers becomes 128 bytes.
-                    transSize |= (int)(mbRegs[1] << 16);
+                    transSize |= mbRegs[1] << 16;
                     transSize *= 2;
                     OnUpdateNotice(string.Format("Transaction Size: {0} bytes.", transSize));
                     if (transSize == 0)
