@@ -102,8 +102,7 @@ namespace Uploadfile
             foreach (int v in mbRegs)
                 Console.WriteLine(string.Format("{0}", v));
             Console.WriteLine("Reading Modbus registers OK");
-            // The literal 0 has the same value as SUCCESS.
-            return 0;
+            return SUCCESS;
         }
         private static int RunWritetAndReturnExitCode(WriteOptions opts)
         {
@@ -132,7 +131,7 @@ namespace Uploadfile
                 return ERROR_WRITE_REGISTERS;
             }
             Console.WriteLine("Writing Modbus registers OK");
-            return 0;
+            return SUCCESS;
         }
         private static int RunUploadAndReturnExitCode(UploadOptions opts)
         {
