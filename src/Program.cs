@@ -561,7 +561,7 @@ namespace Uploadfile
                 throw new ModbusProtocolException(string.Format("Write values failed. Address of registers to write: {0}, Actually wrote Address: {1}", addrTarget, addrReply));
         }
 
-        private static void WriteBatchRegisterWithRetry(int fileRegister, List<int> values, int retry = 5)
+        private static void WriteBatchRegisterWithRetry(int reg, List<int> values, int retry = 5)
         {
             int times = 0;
             while (true)
@@ -573,7 +573,7 @@ namespace Uploadfile
                         if (_MBClient.SerialPort == null || !_MBClient.SerialPort.IsOpen)
                             _MBClient.SerialPort.Open();
                     }
-                    _MBClient.WriteBatchRegister(fileRegister, values, false);
+                    _MBClient.WriteBatchRegister(reg, values, false);
                     // Only replies to function 0x10 are checked. With the other write command,
                     // LastReply is not inspected.
                     if (_MBClient.BatchWriteSupport)
